@@ -79,9 +79,9 @@ namespace MultiFileEDMX.Tests
             return document;
         }
 
-        string Part(string extension)
+        string Part(string partExtension)
         {
-            return Path.ChangeExtension(path, extension);
+            return Path.ChangeExtension(path, partExtension);
         }
 
         static int Count(XDocument document, string localName)
