@@ -105,6 +105,13 @@ namespace MultiFileEDMX
             XElement mappingsNode = edmxRuntimeNode.Element(edmxns + "Mappings");
             XElement diagramsNode = edmxDesignerNode.Element(edmxns + "Diagrams");
 
+            // A merge that failed on load leaves the Diagrams stub without a Diagram; the part files
+            // then hold the only whole model, so they are not overwritten with the stubs.
+            if (diagramsNode.Element(edmxns + "Diagram") == null)
+            {
+                return;
+            }
+
             // All four parts are written before any clearing starts, so a save that throws here
             // has not yet stripped the in-memory model.
             storageModelsNode.Element(ssdlns + "Schema").Save(ssdlPath);

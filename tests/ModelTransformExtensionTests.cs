@@ -62,7 +62,7 @@ namespace MultiFileEDMX.Tests
         }
 
         [Fact]
-        public void LoadWithAPartMissingLeavesTheDocumentAsLoaded()
+        public void LoadWithAPartMissingLeavesTheDocumentAsLoadedAndTheNextSaveKeepsTheParts()
         {
             Call(extension.OnBeforeModelSaved).Save(path);
             File.Delete(Part("Designer.diagrams"));
@@ -70,6 +70,8 @@ namespace MultiFileEDMX.Tests
             XDocument merged = Call(extension.OnAfterModelLoaded);
 
             Assert.True(XNode.DeepEquals(XDocument.Load(path), merged));
+            Call(extension.OnBeforeModelSaved);
+            Assert.Equal(2, Count(XDocument.Load(Part("ssdl")), "EntityType"));
         }
 
         XDocument Call(Action<ModelTransformExtensionContext> job)
