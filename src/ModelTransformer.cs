@@ -151,9 +151,9 @@ namespace MultiFileEDMX
             XElement containerElement = ssdlElement.Element(ssdlns + "EntityContainer");
 
             containerElement.RemoveNodes();
-            // RemoveNodes strips attributes too? No: RemoveNodes removes child nodes only, so the
-            // container keeps its Name and other attributes while losing its sets, and is then
-            // detached and re-added as the schema's only child.
+            // RemoveNodes removes child nodes only, so the container keeps its Name and other
+            // attributes while losing its sets, and is then detached and re-added as the schema's
+            // only child.
             ssdlElement.RemoveNodes();
 
             ssdlElement.Add(containerElement);
