@@ -15,7 +15,7 @@ namespace VisualStudioHost
         public static ProjectItem Create(string path)
         {
             ProjectItem item = Create<ProjectItem, FileProjectItem>();
-            ((FileProjectItem)(object)item).fullPath = System.IO.Path.GetFullPath(path);
+            ((FileProjectItem)item).fullPath = System.IO.Path.GetFullPath(path);
             return item;
         }
 
